@@ -835,6 +835,8 @@ public sealed class AaAsm
                 string op = parts[0].ToLowerInvariant();
                 if (op=="dd" || op=="dq" || op=="db" || op=="dw")
                 {
+                    // 紧挨数据行之前的标签是数据标签
+                    if (lines.Count > 0 && lines[^1].kind == LK.Label) lines[^1].isData = true;
                     lines.Add(ParseData(op, parts.Length>1 ? parts[1] : ""));
                     dataMode = true;
                 }

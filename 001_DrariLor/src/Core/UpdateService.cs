@@ -48,6 +48,9 @@ public static class UpdateService
             if (!File.Exists(src)) throw new UpdateException("缺少 Z10Updater.exe，无法完成升级");
             var updaterDst = Path.Combine(tempDir, "Z10Updater.exe");
             File.Copy(src, updaterDst, overwrite: true);
+            // Z10Updater.exe 是框架依赖的启动器，需同目录的 dll 与 runtimeconfig 才能运行
+            foreach (var f in new[] { "Z10Updater.dll", "Z10Updater.runtimeconfig.json" })
+                File.Copy(Path.Combine(AppContext.BaseDirectory, f), Path.Combine(tempDir, f), overwrite: true);
             Logger.Info("[UpdateService] 已复制 Z10Updater.exe 到 %TEMP%");
 
             var psi = new ProcessStartInfo

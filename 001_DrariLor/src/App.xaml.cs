@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace DrariLor;
+
+public partial class App : Application
+{
+}
