@@ -38,11 +38,17 @@ public partial class HomeView : UserControl
     /// The last clicked copy button, kept so the timer tick can restore its text.
     /// </summary>
     private Button? _qqCopyBtn;
+    /// <summary>角标对应的新版本。</summary>
+    private VersionCheckService.VersionCheckResult? _update;
 
     public HomeView()
     {
         InitializeComponent();
         DataContext = new HomeViewModel();
+
+        // 版本角标：检测可能早于本页创建完成，先看缓存结果
+        VersionCheckService.NewVersionFound += ShowUpdateBadge;
+        if (VersionCheckService.PendingResult is { } pending) ShowUpdateBadge(pending);
 
         // logo 从资源目录（EXE 旁）加载，失败不阻断
         var dir = AppDirHelper.AppDir;
@@ -223,6 +229,36 @@ public partial class HomeView : UserControl
         // started as an executable and fails.
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch { /* 用户侧失败，无信息上报 */ }
+    }
+
+    private void ShowUpdateBadge(VersionCheckService.VersionCheckResult result)
+    {
+        _update = result;
+        BtnUpdate.Content = "新版本 " + result.Version;
+        BtnUpdate.Visibility = Visibility.Visible;
+    }
+
+    /// <summary>角标 → 确认升级则下载并交给 Z10Updater；"稍后"则清掉缓存结果并隐藏角标。</summary>
+    private async void BtnUpdate_Click(object sender, RoutedEventArgs e)
+    {
+        if (_update == null) return;
+        var update = _update;
+        var w = Window.GetWindow(this);
+        if (!(ConfirmDialog.Show(w!, "发现新版本 " + update.Version, update.ReleaseNotes, "立即升级", "稍后") ?? false))
+        {
+            VersionCheckService.ClearPending();
+            BtnUpdate.Visibility = Visibility.Collapsed;
+            return;
+        }
+        try
+        {
+            await UpdateService.DownloadAndApplyAsync(update, new Progress<int>(n => BtnUpdate.Content = $"下载中 {n}%"));
+        }
+        catch (UpdateService.UpdateException ex)
+        {
+            ConfirmDialog.Show(w!, "升级失败", ex.Message);
+            BtnUpdate.Content = "新版本 " + update.Version;
+        }
     }
 
     /// <summary>由宿主在页面切换到本首页时调用，刷新首页数据。</summary>
