@@ -241,8 +241,7 @@ public partial class HomeView : UserControl
     /// <summary>角标 → 确认升级则下载并交给 Z10Updater；"稍后"则清掉缓存结果并隐藏角标。</summary>
     private async void BtnUpdate_Click(object sender, RoutedEventArgs e)
     {
-        if (_update == null) return;
-        var update = _update;
+        if (_update is not { } update) return;
         var w = Window.GetWindow(this);
         if (!(ConfirmDialog.Show(w!, "发现新版本 " + update.Version, update.ReleaseNotes, "立即升级", "稍后") ?? false))
         {
@@ -257,7 +256,7 @@ public partial class HomeView : UserControl
         catch (UpdateService.UpdateException ex)
         {
             ConfirmDialog.Show(w!, "升级失败", ex.Message);
-            BtnUpdate.Content = "新版本 " + update.Version;
+            ShowUpdateBadge(update);
         }
     }
 

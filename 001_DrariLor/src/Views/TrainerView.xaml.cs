@@ -21,13 +21,13 @@ public partial class TrainerView : UserControl
     {
         // 与首页卡片的修改数一致：取 CheatItemCount 最大的包
         var zpk = game.Summary?.ZpkPackages.MaxBy(p => p.CheatItemCount);
-        if (game.Summary == null || zpk == null)
+        if (zpk == null)
         {
             StatusText.Text = "该游戏暂无修改包";
             return;
         }
         StatusText.Text = "加载中…";
-        var items = await RemoteConfigService.Default.FetchCheatItemsAsync(game.Summary.Id, zpk.Id, zpk.UpdatedAt);
+        var items = await RemoteConfigService.Default.FetchCheatItemsAsync(game.Summary!.Id, zpk.Id, zpk.UpdatedAt);
         if (items == null)
         {
             StatusText.Text = "修改项加载失败";
