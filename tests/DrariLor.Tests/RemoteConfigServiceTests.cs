@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using DrariLor.Core;
 using Xunit;
@@ -129,6 +130,25 @@ public sealed class RemoteConfigServiceTests : IDisposable
             Assert.Equal("zip", File.ReadAllText(path!));
             Assert.Equal("/downloads/" + name, _requests[^1].Url!.AbsolutePath);
         }
+        finally { File.Delete(Path.Combine(Path.GetTempPath(), name)); }
+    }
+
+    [Fact]
+    public async Task DownloadVersion_BodyTakingLongerThanApiTimeout_StillCompletes()
+    {
+        var name = $"DrariLor_slow_{Guid.NewGuid():N}.zip";
+        _handler = ctx =>
+        {
+            ctx.Response.AddHeader("Content-Disposition", $"attachment; filename=\"{name}\"");
+            ctx.Response.ContentLength64 = 2;
+            Reply(ctx, "z");
+            Thread.Sleep(TimeSpan.FromSeconds(9)); // 超过接口的 8 秒超时
+            Reply(ctx, "p");
+        };
+
+        var path = await _service.DownloadVersionAsync("/downloads/" + name);
+
+        try { Assert.Equal("zp", File.ReadAllText(path!)); }
         finally { File.Delete(Path.Combine(Path.GetTempPath(), name)); }
     }
 }

@@ -216,7 +216,10 @@ public sealed class RemoteConfigService
         try
         {
             var url = _config.ResolveUrl(downloadUrl);
-            using var resp = await _http.GetAsync(url);
+            // 安装包较大：单独的客户端，整段下载不受接口 8 秒超时所限
+            using var http = CreateHttpClient(_config);
+            http.Timeout = TimeSpan.FromMinutes(10);
+            using var resp = await http.GetAsync(url);
             if (!resp.IsSuccessStatusCode)
             {
                 Logger.Warn($"[RemoteConfigService] 下载安装包返回 {(int)resp.StatusCode}");

@@ -144,7 +144,7 @@ public partial class HomeView : UserControl
     // 拖动热区含 logo 区 / 副标题区；按钮显式 Click 优先处理
     private void TopBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
-        if (e.OriginalSource is System.Windows.Forms.Button) return;
+        if (e.Source is Button) return;
         // 热区按钮（官方网址等）有各自的 Click 处理，此处排除
         if (IsChildOf(e.OriginalSource as DependencyObject, ZoneOfficial)) return;
         // DragMove is only valid while the left button is held down.
