@@ -179,7 +179,7 @@ public sealed class AaAsm
             var anchor = _a.CreateLabel(pendingGroup[0]);
             foreach (var nm in pendingGroup) _labels[nm] = anchor;
             _primary.Add(pendingGroup[0]);
-            _placed.Add((_groupLine, pendingGroup[0]));
+            if (pendingGroup.Exists(n => n.StartsWith("@@"))) _placed.Add((_groupLine, pendingGroup[0])); // @f/@b 只认含 @@ 的组
             pendingGroup.Clear();
         }
 
@@ -230,6 +230,7 @@ public sealed class AaAsm
             }
         }
 
+        Label bound = default; // 最近绑定的组首 Label，同组其余名字取它
         for (int i = 0; i < lines.Count; i++)
         {
             var ln = lines[i];
@@ -243,11 +244,14 @@ public sealed class AaAsm
                     {
                         ref var lr = ref CollectionsMarshal.GetValueRefOrNullRef(_labels, ln.text);
                         _a.Label(ref lr);
+                        bound = lr;
                     }
+                    else _labels[ln.text] = bound;
                     continue;
                 case LK.Anon:
                     { var an = $"@@{i}";
-                      if (_primary.Contains(an)) { ref var l = ref CollectionsMarshal.GetValueRefOrNullRef(_labels, an); _a.Label(ref l); }
+                      if (_primary.Contains(an)) { ref var l = ref CollectionsMarshal.GetValueRefOrNullRef(_labels, an); _a.Label(ref l); bound = l; }
+                      else _labels[an] = bound;
                       continue; }
                 case LK.Data:
                     EmitAlign(i);
@@ -309,7 +313,8 @@ public sealed class AaAsm
     // ===== extern 越界中转 =====
     // x64 指令寻址是 RIP 相对 ±2GB / 绝对 disp32，远处的 extern 绝对地址无法直接作操作数。
     // 此类指令：push 一个空闲寄存器 → mov 该寄存器,<abs64> → 把内存操作数里的 extern 名替换为
-    // 该寄存器名 → 发射原指令 → 恢复该寄存器。仅处理以裸 extern 名为整个地址的内存形式。
+    // 该寄存器名 → 发射原指令 → 恢复该寄存器（间接 jmp/call 则先取出目标存入尾部槽、恢复寄存器，再经槽转移）。
+    // 仅处理以裸 extern 名为整个地址的内存形式。
 
     private static readonly string[][] SpillRegGroups = new[]
     {
@@ -390,6 +395,17 @@ public sealed class AaAsm
             InvokeAsm("push", new object[]{ Regs[rn].Reg });
             InvokeAsm("mov",  new object[]{ Regs[rn].Reg, abs });
         }
+        if (ln.op == "jmp" || ln.op == "call")
+        {
+            var reg  = Regs[spills[0].reg].Reg;
+            var slot = _a.CreateLabel("__ret_" + _retSeq++);
+            InvokeAsm("mov", new object[]{ reg, QwordPtr(reg) });
+            InvokeAsm("mov", new object[]{ QwordPtr(slot), reg });
+            InvokeAsm("pop", new object[]{ reg });
+            InvokeAsm(ln.op, new object[]{ QwordPtr(slot) });
+            _retSlots.Add((slot, 0));
+            return;
+        }
         if (overriddenOps != null && !ReferenceEquals(overriddenOps, ln.operands))
         {
             var sub = new Line { kind=ln.kind, text=ln.text, op=ln.op, operands=overriddenOps,
@@ -425,7 +441,7 @@ public sealed class AaAsm
             return;
         }
 
-        // jmp / Jcc 单操作数：内存、标签或 return（跳回返回地址）
+        // jmp / Jcc 单操作数：内存、标签、extern 名或 return（跳回返回地址）
         if (m == "jmp" || IsJcc(m))
         {
             var tgt = ln.operands[0].Trim();
@@ -438,6 +454,8 @@ public sealed class AaAsm
                 InvokeAsm(m, new object[]{ memop });
                 return;
             }
+            if (!_labels.ContainsKey(tgt) && _extern.TryGetValue(tgt, out var abs))
+            { InvokeAsm(m, new object[]{ abs }); return; } // extern 绝对地址
             l = ResolveJumpLabel(tgt, lineIdx);
             InvokeAsm(m, new object[] { l });
             return;
@@ -477,7 +495,7 @@ public sealed class AaAsm
 
     private Label ResolveJumpLabel(string tgt, int lineIdx)
     {
-        // @f / @b：最近的后继 / 前驱标签组
+        // @f / @b：最近的后继 / 前驱 @@ 标签组
         if (tgt == "@f")
         {
             var f = _placed.Where(p => p.line > lineIdx).OrderBy(p => p.line).Select(p => (Label?)_labels[p.name]).FirstOrDefault();

@@ -84,6 +84,48 @@ public class AaAsmTests
 
         Assert.Equal(new[] { "push r11", "mov r11,7FF712345678h", "mov ecx,[r11]", "pop r11", "ret" },
             Disassemble(r.Bytes, Base));
+
+        // 间接 jmp：目标经尾部槽转移，寄存器在跳转前已恢复
+        var jump = new AaAsm().Assemble("newmem:\n jmp qword ptr [health]\n", Base, Return, externs, new());
+        Assert.Equal(new[] { "push r11", "mov r11,7FF712345678h", "mov r11,[r11]", "mov [rel 14000001Eh],r11", "pop r11", "jmp qword [rel 14000001Eh]" },
+            Disassemble(jump.Bytes[..0x1E], Base));
+    }
+
+    [Fact]
+    public void Assemble_JumpToExternName_GoesToItsAddress()
+    {
+        var externs = new Dictionary<string, ulong> { ["health"] = 0x7FF712345678 };
+
+        var r = new AaAsm().Assemble("newmem:\n je health\n ret\n", Base, Return, externs, new());
+
+        Assert.Equal(new[] { "jne short 0000000140000008h", "jmp qword [rel 140000010h]", "ret" }, Disassemble(r.Bytes[..9], Base));
+        Assert.Equal(0x7FF712345678UL, BitConverter.ToUInt64(r.Bytes, 0x10));
+    }
+
+    [Fact]
+    public void Assemble_AdjacentLabelsShareAddress_AndAnonJumpsSkipNamedLabels()
+    {
+        const string body = """
+            newmem:
+              jmp @f
+            skip:
+              nop
+            @@:
+              mov eax,[hp]
+            again:
+              jmp @b
+            value:
+            hp:
+              dd 5
+            """;
+
+        var r = new AaAsm().Assemble(body, Base, Return, new(), new());
+
+        Assert.Equal(Base + 0xB, r.Symbols["value"]);
+        Assert.Equal(Base + 0xB, r.Symbols["hp"]);
+        Assert.Equal(0xB, r.CodeLength);
+        Assert.Equal(new[] { "jmp short 0000000140000003h", "nop", "mov eax,[rel 14000000Bh]", "jmp short 0000000140000003h" },
+            Disassemble(r.Bytes[..0xB], Base));
     }
 
     [Fact]
