@@ -43,7 +43,6 @@ public sealed class AaAsm
     // ===== 内存工厂索引 =====
     // 按字节宽度索引的内存操作数工厂（__byte_ptr / __word_ptr / __dword_ptr / __qword_ptr）。
     internal static readonly Dictionary<int, object> Fac = new();
-    private static object? _facNone;
     internal static object QwordPtr(object? baseExpr) => GetItem(Fac[8], baseExpr!);
     internal static object Add(object? a, long b)      => Op("op_Addition", a, b);
 
@@ -64,7 +63,7 @@ public sealed class AaAsm
 
         _sectTargets.Clear();
         for (int i = 0; i < _lines.Count; i++)
-            if (_lines[i].kind == LK.Section && _lines[i].sectOffset >= 0)
+            if (_lines[i].kind == LineKind.Section && _lines[i].sectOffset >= 0)
                 _sectTargets.Add((i, _lines[i].sectOffset));
         // 正文里出现的 [newmem±偏移] 若未声明对应段落，登记为负索引的补充段落，
         // 在 RunPass 尾部各放一个 8 字节槽。
@@ -149,19 +148,19 @@ public sealed class AaAsm
         for (int i = 0; i < lines.Count; i++)
         {
             var ln = lines[i];
-            if (ln.kind == LK.Section)
+            if (ln.kind == LineKind.Section)
             {
                 if (ln.sectOffset >= 0) { cur = i; spent = false; }
                 continue;
             }
             if (cur == null || spent) continue;
-            if (ln.kind == LK.Label)
+            if (ln.kind == LineKind.Label)
             {
                 alignAt[i] = cur.Value;
                 align[cur.Value] = ln.text;
                 spent = true;
             }
-            else if (ln.kind == LK.Data || ln.kind == LK.Insn)
+            else if (ln.kind == LineKind.Data || ln.kind == LineKind.Insn)
             {
                 alignAt[i] = cur.Value;
                 var anchor = _newmemLabels[lines[cur.Value].sectOffset];
@@ -172,14 +171,14 @@ public sealed class AaAsm
         }
 
         var pendingGroup = new List<string>();
-        int _groupLine = 0;
+        int groupLine = 0;
         void FlushGroup()
         {
             if (pendingGroup.Count == 0) return;
             var anchor = _a.CreateLabel(pendingGroup[0]);
             foreach (var nm in pendingGroup) _labels[nm] = anchor;
             _primary.Add(pendingGroup[0]);
-            if (pendingGroup.Exists(n => n.StartsWith("@@"))) _placed.Add((_groupLine, pendingGroup[0])); // @f/@b 只认含 @@ 的组
+            if (pendingGroup.Exists(n => n.StartsWith("@@"))) _placed.Add((groupLine, pendingGroup[0])); // @f/@b 只认含 @@ 的组
             pendingGroup.Clear();
         }
 
@@ -190,9 +189,9 @@ public sealed class AaAsm
             if (pad > 0) _a.db(new byte[pad]);
             if (ownAnchors.TryGetValue(sec, out var anchor))
             {
-                var a = anchor; _a.Label(ref a);
-                ownAnchors[sec] = a;
-                _newmemLabels[lines[sec].sectOffset] = a;
+                _a.Label(ref anchor);
+                ownAnchors[sec] = anchor;
+                _newmemLabels[lines[sec].sectOffset] = anchor;
             }
         }
 
@@ -200,22 +199,22 @@ public sealed class AaAsm
         for (int i = 0; i < lines.Count; i++)
         {
             var ln = lines[i];
-            if (ln.kind == LK.Label)
+            if (ln.kind == LineKind.Label)
             {
                 _intra.Add(ln.text);
                 pendingGroup.Add(ln.text);
-                _groupLine = i;
+                groupLine = i;
                 if (ln.isData && _firstDataLabel == null) _firstDataLabel = ln.text;
             }
-            else if (ln.kind == LK.Anon)
+            else if (ln.kind == LineKind.Anon)
             {
                 pendingGroup.Add("@@" + i);
-                _groupLine = i;
+                groupLine = i;
             }
             else
             {
                 FlushGroup();
-                if (ln.kind == LK.Data && i > 0 && lines[i - 1].kind == LK.Label)
+                if (ln.kind == LineKind.Data && i > 0 && lines[i - 1].kind == LineKind.Label)
                     _symWidth[lines[i - 1].text] = ln.dataWidth;
             }
         }
@@ -236,9 +235,9 @@ public sealed class AaAsm
             var ln = lines[i];
             switch (ln.kind)
             {
-                case LK.Section:
+                case LineKind.Section:
                     continue;
-                case LK.Label:
+                case LineKind.Label:
                     EmitAlign(i);
                     if (_primary.Contains(ln.text))
                     {
@@ -248,16 +247,16 @@ public sealed class AaAsm
                     }
                     else _labels[ln.text] = bound;
                     continue;
-                case LK.Anon:
+                case LineKind.Anon:
                     { var an = $"@@{i}";
                       if (_primary.Contains(an)) { ref var l = ref CollectionsMarshal.GetValueRefOrNullRef(_labels, an); _a.Label(ref l); bound = l; }
                       else _labels[an] = bound;
                       continue; }
-                case LK.Data:
+                case LineKind.Data:
                     EmitAlign(i);
                     EmitData(ln);
                     continue;
-                case LK.Insn:
+                case LineKind.Insn:
                     EmitAlign(i);
                     EmitInsn(ln, i);
                     continue;
@@ -423,8 +422,7 @@ public sealed class AaAsm
     private void EmitAbsIndirectJmp(ulong target)
     {
         var slot = _a.CreateLabel("__ret_" + _retSeq++);
-        var slotRef = GetItem(Fac[8], slot);
-        InvokeAsm("jmp", new object[]{ slotRef });
+        InvokeAsm("jmp", new object[]{ QwordPtr(slot) });
         _retSlots.Add((slot, target));
     }
 
@@ -447,7 +445,6 @@ public sealed class AaAsm
             var tgt = ln.operands[0].Trim();
             if (tgt.Equals("return", StringComparison.OrdinalIgnoreCase))
             { EmitAbsIndirectJmp(_returnAddr); return; }
-            Label l;
             if (tgt.Contains('['))
             {
                 object memop = BuildMem(tgt, m, 0, false, out _);
@@ -456,8 +453,7 @@ public sealed class AaAsm
             }
             if (!_labels.ContainsKey(tgt) && _extern.TryGetValue(tgt, out var abs))
             { InvokeAsm(m, new object[]{ abs }); return; } // extern 绝对地址
-            l = ResolveJumpLabel(tgt, lineIdx);
-            InvokeAsm(m, new object[] { l });
+            InvokeAsm(m, new object[] { ResolveJumpLabel(tgt, lineIdx) });
             return;
         }
 
@@ -517,7 +513,6 @@ public sealed class AaAsm
         string s = raw.Trim();
         if (s.Contains("["))
         {
-            int _;
             return Operand.M(BuildMem(s, mnem, siblingWidth, sse, out _));
         }
         if (Regs.TryGetValue(s, out var ri)) return Operand.R(ri.Reg);
@@ -664,8 +659,8 @@ public sealed class AaAsm
         foreach (var m in methods)
         {
             var p=m.GetParameters()[0].ParameterType;
-            if (arg is long i6 && p==typeof(long))  return m.Invoke(factory, new object[]{i6});
-            if (arg is long u6 && p==typeof(ulong)) return m.Invoke(factory, new object[]{(ulong)u6});
+            if (arg is long n && p==typeof(long))  return m.Invoke(factory, new object[]{n});
+            if (arg is long u && p==typeof(ulong)) return m.Invoke(factory, new object[]{(ulong)u});
         }
         throw new Exception("get_Item 无匹配重载 for "+arg.GetType().Name);
     }
@@ -681,11 +676,11 @@ public sealed class AaAsm
             if (!p[0].ParameterType.IsInstanceOfType(left)) continue;
             var pt = p[1].ParameterType; object? r=null;
             if (pt.IsInstanceOfType(right)) r=right;
-            else if (right is long l6)
+            else if (right is long n)
             {
-                if (pt==typeof(long))  r=l6;
-                else if (pt==typeof(int))  r=(int)l6;
-                else if (pt==typeof(ulong)) r=(ulong)l6;
+                if (pt==typeof(long))  r=n;
+                else if (pt==typeof(int))  r=(int)n;
+                else if (pt==typeof(ulong)) r=(ulong)n;
             }
             if (r!=null) return m.Invoke(null, new[]{left,r})!;
         }
@@ -737,11 +732,11 @@ public sealed class AaAsm
                 var pt=p[i].ParameterType; var o=ops[i];
                 switch (o.Kind)
                 {
-                    case OK.Reg:
+                    case OperandKind.Reg:
                         if (pt.IsInstanceOfType(o.Reg)) args[i]=o.Reg; else ok=false; break;
-                    case OK.Mem:
+                    case OperandKind.Mem:
                         if (pt==typeof(AssemblerMemoryOperand)) args[i]=o.Mem; else ok=false; break;
-                    case OK.Imm:
+                    case OperandKind.Imm:
                         if (TryConvInt(pt,o.Imm,out var v)) args[i]=v; else ok=false; break;
                 }
             }
@@ -829,23 +824,23 @@ public sealed class AaAsm
             if (l.StartsWith("newmem", StringComparison.OrdinalIgnoreCase) && l.EndsWith(":"))
             {
                 // 段落：newmem: 或 newmem+偏移:（带偏移即进入数据区）
-                bool havOff = l.Contains('+');
-                if (havOff) dataMode=true;
+                bool hasOffset = l.Contains('+');
+                if (hasOffset) dataMode=true;
                 int off = -1;
-                if (havOff)
+                if (hasOffset)
                 {
                     var os = l.Substring(l.IndexOf('+')+1).TrimEnd(':').Trim();
                     try { off = (int)ParseNum(os, hexDefault:true); } catch { off=-1; }
                 }
-                lines.Add(new Line{ kind=LK.Section, isData=havOff, sectOffset=off });
+                lines.Add(new Line{ kind=LineKind.Section, isData=hasOffset, sectOffset=off });
             }
             else if (l=="@@:")
             {
-                lines.Add(new Line{ kind=LK.Anon, isData=dataMode });
+                lines.Add(new Line{ kind=LineKind.Anon, isData=dataMode });
             }
             else if (l.EndsWith(":") && !l.Contains(' '))
             {
-                lines.Add(new Line{ kind=LK.Label, text=l.TrimEnd(':'), isData=dataMode });
+                lines.Add(new Line{ kind=LineKind.Label, text=l.TrimEnd(':'), isData=dataMode });
             }
             else
             {
@@ -854,13 +849,13 @@ public sealed class AaAsm
                 if (op=="dd" || op=="dq" || op=="db" || op=="dw")
                 {
                     // 紧挨数据行之前的标签是数据标签
-                    if (lines.Count > 0 && lines[^1].kind == LK.Label) lines[^1].isData = true;
+                    if (lines.Count > 0 && lines[^1].kind == LineKind.Label) lines[^1].isData = true;
                     lines.Add(ParseData(op, parts.Length>1 ? parts[1] : ""));
                     dataMode = true;
                 }
                 else
                 {
-                    var ln = new Line{ kind=LK.Insn, op=op, isData=dataMode };
+                    var ln = new Line{ kind=LineKind.Insn, op=op, isData=dataMode };
                     if (parts.Length>1)
                     {
                         foreach (var opd in SplitOperands(parts[1]))
@@ -875,7 +870,7 @@ public sealed class AaAsm
 
     private Line ParseData(string op, string rest)
     {
-        var ln = new Line{ kind=LK.Data, op=op, isData=true };
+        var ln = new Line{ kind=LineKind.Data, op=op, isData=true };
         rest = rest.Trim();
         if (op=="db")
         {
@@ -975,22 +970,22 @@ public sealed class AaAsm
     private Label _scratchZero;
     private bool  _scratchUsed;
 
-    private enum LK { Section, Label, Anon, Data, Insn }
-    private enum OK { Reg, Mem, Imm }
+    private enum LineKind { Section, Label, Anon, Data, Insn }
+    private enum OperandKind { Reg, Mem, Imm }
     private readonly struct Operand
     {
-        public readonly OK Kind;
+        public readonly OperandKind Kind;
         public readonly object? Reg;
         public readonly object? Mem;
         public readonly long Imm;
-        private Operand(OK k, object? reg, object? mem, long imm){ Kind=k; Reg=reg; Mem=mem; Imm=imm; }
-        public static Operand R(object? r){ return new Operand(OK.Reg, r, (object?)null, 0L); }
-        public static Operand M(object? m){ return new Operand(OK.Mem, (object?)null, m, 0L); }
-        public static Operand I(long v){ return new Operand(OK.Imm, null, null, v); }
+        private Operand(OperandKind k, object? reg, object? mem, long imm){ Kind=k; Reg=reg; Mem=mem; Imm=imm; }
+        public static Operand R(object? r){ return new Operand(OperandKind.Reg, r, null, 0L); }
+        public static Operand M(object? m){ return new Operand(OperandKind.Mem, null, m, 0L); }
+        public static Operand I(long v){ return new Operand(OperandKind.Imm, null, null, v); }
     }
     private sealed class Line
     {
-        public LK kind;
+        public LineKind kind;
         public string text="", op="";
         public List<string> operands = new();
         public bool isData;
@@ -999,7 +994,7 @@ public sealed class AaAsm
         public ulong[]  qwords;
         public ushort[] words;
         public byte[]   bytes;
-        public int sectOffset = -1;   // LK.Section：段落偏移（newmem+偏移）
+        public int sectOffset = -1;   // LineKind.Section：段落偏移（newmem+偏移）
     }
 
     static AaAsm()
@@ -1019,7 +1014,7 @@ public sealed class AaAsm
                 case "AssemblerMemoryOperandFactory":
                     switch(pi.Name)
                     {
-                        case "__":          _facNone=v; Fac[0]=v; break;
+                        case "__":          Fac[0]=v; break;
                         case "__byte_ptr":  Fac[1]=v; break;
                         case "__word_ptr":  Fac[2]=v; break;
                         case "__dword_ptr": Fac[4]=v; break;
