@@ -95,7 +95,7 @@ public static class VersionCheckService
                     // BeginInvoke only queues the handler. If it throws because the handle went
                     // away after the IsHandleCreated check, the event is raised on this thread
                     // instead.
-                    owner.BeginInvoke((System.Action)(() => NewVersionFound?.Invoke(result)));
+                    owner.BeginInvoke(() => NewVersionFound?.Invoke(result));
                     return;   // 已 marshal 回 owner UI 线程触发事件
                 }
                 catch { /* owner 可能刚被关闭，fallback 到本线程发 */ }
